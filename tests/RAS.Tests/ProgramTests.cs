@@ -1,7 +1,6 @@
 using DotRas;
 using System;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text.Json;
 using Xunit;

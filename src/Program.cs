@@ -113,9 +113,9 @@ namespace VpnConfigurator
                 else
                 {
                     entry.Options.UsePreSharedKey = false;
-                    entry.EncryptionType = RasEncryptionType.Optional;
-                    entry.Options.RequireEncryptedPassword = false;
-                    entry.Options.RequirePap = true;
+                    entry.EncryptionType = RasEncryptionType.Require;
+                    entry.Options.RequireEncryptedPassword = true;
+                    entry.Options.RequirePap = false;
                     entry.Options.RequireChap = false;
                     entry.Options.RequireMSChap = false;
                     entry.Options.RequireMSChap2 = true;

@@ -15,7 +15,7 @@ namespace DotRas
 
     public enum RasVpnStrategy { PptpOnly, L2tpOnly }
 
-    public enum RasEncryptionType { Optional }
+    public enum RasEncryptionType { Optional, Require }
 
     public enum RasPreSharedKey { Client }
 

@@ -36,8 +36,8 @@ namespace RAS.Tests
             string l2tp = book.Split("[Branch]")[1].Split('[')[0];
             Assert.Contains("PhoneNumber=127.0.0.3\n", pptp);
             Assert.Contains("VpnStrategy=PptpOnly\n", pptp);
-            Assert.Contains("EncryptionType=Optional\n", pptp);
-            Assert.Contains("RequirePap=1\n", pptp);
+            Assert.Contains("EncryptionType=Require\n", pptp);
+            Assert.Contains("RequireEncryptedPassword=1\nRequirePap=0\n", pptp);
             Assert.Contains("PhoneNumber=127.0.0.2\n", l2tp);
             Assert.Contains("VpnStrategy=L2tpOnly\n", l2tp);
             Assert.Contains("UsePreSharedKey=1\n", l2tp);
